@@ -323,7 +323,6 @@ namespace BVHCompress
             this.original = new Point3D[data1.Count][];
             this.distorted = new Point3D[data1.Count][];
 
-            double result = 0;
 
 
 
@@ -343,34 +342,33 @@ namespace BVHCompress
 
             tse.Execute();
 
-            if (useME)
-            {
+            return useME ? this.MeanError() : this.Execute();
+        }
 
-                // Mean error is in skeleton units and is not scaled by the box diagonal, unlike
-                // the SkTED error.
-                for (i = 0; i < this.original.Length; i++)
+        /// <summary>
+        /// Mean distance between original and distorted joint positions, over all frames and
+        /// joints.
+        /// </summary>
+        private double MeanError()
+        {
+            double result = 0;
+
+            // Mean error is in skeleton units and is not scaled by the box diagonal, unlike
+            // the SkTED error.
+            for (int i = 0; i < this.original.Length; i++)
+            {
+                for (int j = 0; j < this.original[0].Length; j++)
                 {
-                    for (int j = 0; j < this.original[0].Length; j++)
-                    {
-                        Point3D err = (this.original[i][j] - this.distorted[i][j]);
-                        result += err.Abs();
-                    }
+                    Point3D err = (this.original[i][j] - this.distorted[i][j]);
+                    result += err.Abs();
                 }
-
-                result /= (this.original.Length * this.original[0].Length);
-
-
-                System.Console.WriteLine("Average error over {0} frames, {1} joint positions", this.original.Length, this.original[0].Length);
-            }
-            else
-            {
-                result = this.Execute();
             }
 
+            result /= (this.original.Length * this.original[0].Length);
 
+
+            System.Console.WriteLine("Average error over {0} frames, {1} joint positions", this.original.Length, this.original[0].Length);
             return result;
-
-            
         }
 
         public double Compare(Point3D[][] orig, Point3D[][] dist)
@@ -385,8 +383,7 @@ namespace BVHCompress
         {
             this.original = AnimationComparerSkTED.loadSKA(forig);
             this.distorted = AnimationComparerSkTED.loadSKA(fdist);
-            double res = this.Execute();
-            return res;
+            return useME ? this.MeanError() : this.Execute();
         }
 
         /// <summary>

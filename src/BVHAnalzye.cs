@@ -1,6 +1,5 @@
 namespace BVHCompress
 {
-    using MathNet.Iridium.Core;
     using System;
     using System.Collections.Generic;
     using System.Globalization;
@@ -471,12 +470,13 @@ namespace BVHCompress
 
             // Full chunks come first; the last call takes the remaining Length % Stepsize frames.
             // For example, 250 frames with a step of 120 gives chunks of 120, 120 and 10. When the
-            // remainder is zero, a zero-length chunk is still written.
+            // remainder is zero, no remainder chunk is written.
             for (int k = 0; k < transformed.Length / this.stepsize; k++)
             {
                 encodeChunk(transformed, quant, intData, fs, k, this.stepsize);
             }
-            encodeChunk(transformed, quant, intData, fs, transformed.Length / this.stepsize, transformed.Length % this.stepsize);
+            if (transformed.Length % this.stepsize > 0)
+                encodeChunk(transformed, quant, intData, fs, transformed.Length / this.stepsize, transformed.Length % this.stepsize);
 
             // Layout after the auxiliary data and header: the chunk bases, then the
             // arithmetic-coded coefficients, then the global basis. The decoder reads in this same
@@ -499,9 +499,9 @@ namespace BVHCompress
             // Rewinds to the first chunk basis so the chunks are decoded from the stream exactly
             // as a separate decoder would read them.
             fs.Position = pos;
-            // There is one basis per full chunk plus one for the remainder chunk, matching the
-            // number of encodeChunk calls.
-            PCA[] chunkpcas = new PCA[transformed.Length / this.stepsize + 1];
+            // There is one basis per full chunk plus one for a remainder chunk that has frames,
+            // matching the number of encodeChunk calls.
+            PCA[] chunkpcas = new PCA[(transformed.Length + this.stepsize - 1) / this.stepsize];
             for (int i = 0; i < chunkpcas.Length; i++)
             {
                 chunkpcas[i] = new PCA(fs, 1);
@@ -512,7 +512,8 @@ namespace BVHCompress
             {
                 decodeChunk(transformed, quant, intDataIn, chunkpcas[k], k, this.stepsize, ref index);
             }
-            decodeChunk(transformed, quant, intDataIn, chunkpcas[chunkpcas.Length - 1], transformed.Length / this.stepsize, transformed.Length % this.stepsize, ref index);
+            if (transformed.Length % this.stepsize > 0)
+                decodeChunk(transformed, quant, intDataIn, chunkpcas[chunkpcas.Length - 1], transformed.Length / this.stepsize, transformed.Length % this.stepsize, ref index);
 
 
             // The error work is split into blocks of 90 frames, which must match the 90 used
@@ -567,11 +568,11 @@ namespace BVHCompress
             IQuantizer quant = new UniformQuantizer(1.0 / Math.Pow(2, this.coefQ));
             BinaryReader br = new BinaryReader(fs);
             // The frame count, step size and global basis count are taken from the file. The byte
-            // that follows is the root ordering and is skipped.
+            // that follows is the root ordering, which the format keeps for the whole skeleton.
             int framecount = br.ReadInt32();
             this.stepsize = br.ReadInt32();
             int gbn = br.ReadByte();
-            br.ReadByte();
+            setOrdering(newroot, br.ReadByte());
 
             animDistorted = new Point3D[framecount][];
             double[][] transformed = new double[framecount][];
@@ -580,7 +581,7 @@ namespace BVHCompress
                 transformed[i] = new double[gbn];
             }
 
-            PCA[] chunkpcas = new PCA[(int)(framecount / this.stepsize) + 1];
+            PCA[] chunkpcas = new PCA[(framecount + this.stepsize - 1) / this.stepsize];
             for (int i = 0; i < chunkpcas.Length; i++)
             {
                 chunkpcas[i] = new PCA(fs, 1);
@@ -592,7 +593,8 @@ namespace BVHCompress
             {
                 decodeChunk(transformed, quant, intDataIn, chunkpcas[k], k, this.stepsize, ref index);
             }
-            decodeChunk(transformed, quant, intDataIn, chunkpcas[chunkpcas.Length - 1], transformed.Length / this.stepsize, transformed.Length % this.stepsize, ref index);
+            if (transformed.Length % this.stepsize > 0)
+                decodeChunk(transformed, quant, intDataIn, chunkpcas[chunkpcas.Length - 1], transformed.Length / this.stepsize, transformed.Length % this.stepsize, ref index);
 
             object[] numbers = new object[transformed.Length / 90 + 1];
             for (int i = 0; i < numbers.Length; i++) { numbers[i] = i; }
@@ -622,6 +624,15 @@ namespace BVHCompress
             WriteLog("stride", stride);
             WriteLog("cs", stepsize);
             WriteLog("FrameCount", transformed.Length);
+        }
+
+        private static void setOrdering(Bone b, byte code)
+        {
+            b.setOrdering(code);
+            foreach (Bone child in b.children)
+            {
+                setOrdering(child, code);
+            }
         }
 
         public double Error

@@ -11,9 +11,9 @@ Encodes a bone in the bvh structure.
 
         public Bone parent;
         //offset across coordinate axes
-        public double OffsetX;
-        public double OffsetY;
-        public double OffsetZ;
+        public double oX;
+        public double oY;
+        public double oZ;
         public int[] channels;
         //The name of the bone. similar to joint name
         public string name;
@@ -145,8 +145,8 @@ Encodes a bone in the bvh structure.
 
             // Walks only the rotation channels after any position triple. i counts rotations, and
             // names are written for the first three only, so further channels add no text. For ZXY
-            // with six channels the result is "Xposition Yposition Zposition ZRotation XRotation
-            // YRotation".
+            // with six channels the result is "Xposition Yposition Zposition Zrotation Xrotation
+            // Yrotation".
             for (int i = 0; index < channels.Length; i++, index++)
             {
                 // The first rotation name is the first letter of the ordering.
@@ -157,19 +157,19 @@ Encodes a bone in the bvh structure.
                         case (AxisOrdering.XYZ):
                         case (AxisOrdering.XZY):
                             {
-                                str = str + "XRotation ";
+                                str = str + "Xrotation ";
                                 break;
                             }
                         case (AxisOrdering.YXZ):
                         case (AxisOrdering.YZX):
                             {
-                                str = str + "YRotation ";
+                                str = str + "Yrotation ";
                                 break;
                             }
                         case (AxisOrdering.ZXY):
                         case (AxisOrdering.ZYX):
                             {
-                                str = str + "ZRotation ";
+                                str = str + "Zrotation ";
                                 break;
                             }
                     }
@@ -182,19 +182,19 @@ Encodes a bone in the bvh structure.
                         case (AxisOrdering.YXZ):
                         case (AxisOrdering.ZXY):
                             {
-                                str = str + "XRotation ";
+                                str = str + "Xrotation ";
                                 break;
                             }
                         case (AxisOrdering.XYZ):
                         case (AxisOrdering.ZYX):
                             {
-                                str = str + "YRotation ";
+                                str = str + "Yrotation ";
                                 break;
                             }
                         case (AxisOrdering.XZY):
                         case (AxisOrdering.YZX):
                             {
-                                str = str + "ZRotation ";
+                                str = str + "Zrotation ";
                                 break;
                             }
                     }
@@ -208,19 +208,19 @@ Encodes a bone in the bvh structure.
                         case (AxisOrdering.YZX):
                         case (AxisOrdering.ZYX):
                             {
-                                str = str + "XRotation";
+                                str = str + "Xrotation";
                                 break;
                             }
                         case (AxisOrdering.XZY):
                         case (AxisOrdering.ZXY):
                             {
-                                str = str + "YRotation";
+                                str = str + "Yrotation";
                                 break;
                             }
                         case (AxisOrdering.XYZ):
                         case (AxisOrdering.YXZ):
                             {
-                                str = str + "ZRotation";
+                                str = str + "Zrotation";
                                 break;
                             }
                     }

@@ -247,16 +247,16 @@ namespace BVHCompress
                         }
                     }
                 }
-                // curve mode reruns the chosen setting to write it to its own numbered file, e.g.
-                // pass 7 goes to step007.bin, then sets the name back
-                if (curveMode)
+                // r2 stays 0 when no candidate was accepted in this pass, so the search ends
+                if (r2 == 0) stop = true;
+                // curve mode reruns the setting that this pass chose to write it to its own
+                // numbered file, e.g. pass 7 goes to step007.bin, then sets the name back
+                if (curveMode && !stop)
                 {
                     compressor.OutFile = "step" + CNT.ToString("000") + ".bin";
                     GetConfig(rr, out r2, out d2);
                     compressor.OutFile = "data.bin";
                 }
-                // r2 stays 0 when no candidate was accepted in this pass, so the search ends
-                if (r2 == 0) stop = true;
                 //stop conditions -----------
                 if (stop && upward)
                 {
