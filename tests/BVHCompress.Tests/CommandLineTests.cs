@@ -27,11 +27,6 @@ namespace BVHCompress.Tests
             return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim().Split('\t')).ToArray();
         }
 
-        static double Rate(string file)
-        {
-            return new FileInfo(file).Length / (double)SampleFrames;
-        }
-
         [Fact]
         public void NoArgumentsPrintsUsage()
         {
@@ -52,7 +47,7 @@ namespace BVHCompress.Tests
 
             // The chosen setting's rate passes the target, and it is the printed rate of its file.
             string dataBin = Path.Combine(folder, "data.bin");
-            double rate = Rate(dataBin);
+            double rate = new FileInfo(dataBin).Length / (double)SampleFrames;
             Assert.True(rate > 17, "rate " + rate);
             Assert.Contains(rate.ToString("F3"), rows.Select(r => r[6]));
             Assert.Equal(SampleFrames, TestFiles.Decode(folder, dataBin).Count);
