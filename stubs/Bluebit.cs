@@ -86,13 +86,13 @@ namespace Bluebit.MatrixLibrary
             Matrix<double> vectors;
             Vector<double> values;
             Stubs.SymmetricEigen.Solve(m.inner, true, out vectors, out values);
-            Eigenvectors = new ComplexMatrix(new Matrix(vectors));
-            Eigenvalues = new ComplexVector(new Vector(values));
+            Eigenvectors = new ComplexResult<Matrix>(new Matrix(vectors));
+            Eigenvalues = new ComplexResult<Vector>(new Vector(values));
         }
 
-        public ComplexMatrix Eigenvectors { get; private set; }
+        public ComplexResult<Matrix> Eigenvectors { get; private set; }
 
-        public ComplexVector Eigenvalues { get; private set; }
+        public ComplexResult<Vector> Eigenvalues { get; private set; }
 
         public void Dispose()
         {
@@ -100,33 +100,18 @@ namespace Bluebit.MatrixLibrary
     }
 
     /// <summary>
-    /// The eigenvectors as Eigen returns them; a symmetric matrix has a real part only.
+    /// An eigen result as Eigen returns it; a symmetric matrix has a real part only.
     /// </summary>
-    public class ComplexMatrix
+    public class ComplexResult<T>
     {
-        private Matrix real;
+        private T real;
 
-        internal ComplexMatrix(Matrix real)
+        internal ComplexResult(T real)
         {
             this.real = real;
         }
 
-        public Matrix Real()
-        {
-            return real;
-        }
-    }
-
-    public class ComplexVector
-    {
-        private Vector real;
-
-        internal ComplexVector(Vector real)
-        {
-            this.real = real;
-        }
-
-        public Vector Real()
+        public T Real()
         {
             return real;
         }
