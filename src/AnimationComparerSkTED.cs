@@ -396,7 +396,7 @@ namespace BVHCompress
             System.Globalization.NumberFormatInfo info = new System.Globalization.NumberFormatInfo();
             info.NumberDecimalSeparator = ".";
 
-            StreamReader sr = new StreamReader(fn);
+            using StreamReader sr = new StreamReader(fn);
 
             int pointCount = int.Parse(sr.ReadLine());
             int frameCount = int.Parse(sr.ReadLine());

@@ -407,6 +407,8 @@ namespace BVHCompress
             }
 
             this.framecount = inputData.Count;
+            // The global basis holds one vector per channel, so no more coefficients exist.
+            this.globalBasisN = Math.Min(this.globalBasisN, inputData[0].Length);
 
             getSkeleton(root);
 
@@ -415,7 +417,7 @@ namespace BVHCompress
 
             int joints = root.getJointCount();
 
-            FileStream fs = new FileStream(this.outFile, FileMode.Create);
+            using FileStream fs = new FileStream(this.outFile, FileMode.Create);
             encodeAuxData(root, fs);
 
             double[][] motion = new double[inputData.Count][];
@@ -558,7 +560,7 @@ namespace BVHCompress
         /// </summary>
         public void ExecuteDecompression()
         {
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            using FileStream fs = new FileStream(filename, FileMode.Open);
             Bone newroot = decodeAuxData(fs);
             getSkeleton(newroot);
             int joints = newroot.getJointCount();
@@ -1072,12 +1074,12 @@ namespace BVHCompress
             // 8.9e-16, so almost everything is kept.
             double n = 0;
             int m = avg.Length - 1;
-            while (n < Math.Pow(0.5, chunkBasisN))
+            // The test stops before index 0, so at least one coefficient always survives, and
+            // the coefficient that would reach the threshold is kept.
+            while (m > 0 && n + avg[m] < Math.Pow(0.5, chunkBasisN))
             {
                 n += avg[m];
                 m--;
-                // The break stops before index 0, so at least one coefficient always survives.
-                if (m == 0) break;
             }
             m++;
 
@@ -1190,14 +1192,12 @@ namespace BVHCompress
                     }
                 }
 
-                // When ComputeError is false, the decoded values are never stored in motion, so
-                // the output stays null.
+                motion[i] = out1;
                 if (this.computeError == false) continue;
 
                 Point3D[] ga = getPoints(root, out1);
 
                 animDistorted[i] = ga;
-                motion[i] = out1;
             }
             return 0;
         }

@@ -27,16 +27,16 @@ namespace BVHCompress
 
         public BVHWeights(bool useSkTED)
         {
-            // the constructor argument is not used; the external metric is always on unless
-            // UseExternalMetric is set false afterwards
-            this.useExternalMetric = true;
+            // SkTED computes the weights when asked for; otherwise the mean deviation does
+            this.useExternalMetric = useSkTED;
         }
         public bool UseExternalMetric { get { return useExternalMetric; } set { useExternalMetric = value; } }
         public string Filename { get { return filename; } set { filename = value; } }
         public List<double[]> InputData { get { return inputData; } set { inputData = value; } }
 
         /// <summary>
-        /// coordinates of all joints of the bone skeleton
+        /// coordinates of all joints of the bone skeleton when every bone rotates in Z, Y, X order;
+        /// the weights use BVHAnalzye.getPoints, which follows each bone's own ordering
         /// </summary>
         /// <param name="root"></param>
         /// <param name="frameData"></param>
@@ -110,7 +110,7 @@ namespace BVHCompress
         public void Execute()
         {
             int pointCount = 0;
-            Point3D[] pts = getPoints(root, inputData[0]);
+            Point3D[] pts = BVHAnalzye.getPoints(root, inputData[0]);
             pointCount = pts.Length;
             // there is one weight per channel of a frame; every frame must have the length of
             // frame 0
@@ -172,12 +172,12 @@ namespace BVHCompress
             Bone root = (Bone)pars[0];
             foreach (int index in indices)
             {
-                Point3D[] orig = getPoints(root, inputData[index]);
+                Point3D[] orig = BVHAnalzye.getPoints(root, inputData[index]);
                 for (int i = 0; i < result.Length; i++)
                 {
                     double[] mod = (double[])inputData[index].Clone();
                     mod[i] += (r.NextDouble() - 0.5) * noiseMax;
-                    Point3D[] mod2 = getPoints(root, mod);
+                    Point3D[] mod2 = BVHAnalzye.getPoints(root, mod);
                     for (int j = 0; j < orig.Length; j++)
                     {
                         result[i] += (orig[j] - mod2[j]).Abs();
@@ -203,8 +203,8 @@ namespace BVHCompress
                 if (index < source.Length)
                 {
                     double[] mod2 = source[index];
-                    Point3D[] mod = getPoints(root, comp[index]);
-                    Point3D[] mod1 = getPoints(root, mod2);
+                    Point3D[] mod = BVHAnalzye.getPoints(root, comp[index]);
+                    Point3D[] mod1 = BVHAnalzye.getPoints(root, mod2);
                     for (int j = 0; j < mod.Length; j++)
                     {
                         result += (mod1[j] - mod[j]).Abs();

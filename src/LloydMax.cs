@@ -34,7 +34,7 @@ namespace BVHCompress
 
             // Initialize the quantizer with uniform bins
             // Each bin is also represented by a "to-be-optimized" middle value
-            ys = new double[(int)(Math.Ceiling(len / delta))];
+            ys = new double[Math.Max(1, (int)(Math.Ceiling(len / delta)))];
             // There is one threshold between each pair of adjacent levels, so there are n-1 edges
             // for n levels.
             xs = new double[ys.Length - 1];
@@ -92,7 +92,7 @@ namespace BVHCompress
 
             // Quantize "0" to an integer by offset such that "0" corresponds to "reconstruction level 0"
             zeropos = 0;
-            while (xs[zeropos] < 0) zeropos++;
+            while (zeropos < xs.Length && xs[zeropos] < 0) zeropos++;
         }
 
         /// <summary> Deserialization is not supported by this quantizer.</summary>

@@ -441,6 +441,11 @@ namespace BVHCompress
                 for (int j = 0; j < vector.Length; j++)
                     coef += _basis[coefIndex][j] * (vector[j] - _means[j]);
             }
+            else
+            {
+                for (int j = 0; j < vector.Length; j++)
+                    coef += _basis[coefIndex][j] * vector[j];
+            }
             return coef;
         }
 
@@ -846,8 +851,8 @@ namespace BVHCompress
 				bw.Write((UInt16)count); // Number of basis vectors (not including mean)
 				bw.Write((UInt16)_basis[0].Length); // Number of values per basis vector
 				// Header layout: order (byte), count (UInt16), dimension (UInt16), then either d,
-				// c, e or count steps, then the mean step. DecodeBasisCobra reads it back in the
-				// same order.
+				// c, e or count steps, then the mean step, then for predictor 0 the order
+				// prediction coefficients. DecodeBasisCobra reads it back in the same order.
 				if (count > 5 && approximateQuantizations != false)
 				{
 					bw.Write((double)d);
@@ -860,6 +865,9 @@ namespace BVHCompress
 						bw.Write((double)qp[i]);
 				}
                 bw.Write((double)ratquant);
+				if (predictor == 0)
+					for (int k = 0; k < order; k++)
+						bw.Write(mtxBasis[k, 0]);
 			}
 
 			List<int> totalVector = new List<int>();
@@ -909,7 +917,7 @@ namespace BVHCompress
 			{
 				totalVector.Add((int)Math.Round((_means[0]) / ratquant ));
 				_means[0] = totalVector[totalVector.Count-1] * ratquant ;
-				for (int j = 1; j < _means.Length / 2; j++)
+				for (int j = 1; j < _means.Length; j++)
 				{
 					totalVector.Add((int)Math.Round((_means[j]) / ratquant ));
 					_means[j] = totalVector[totalVector.Count-1] * ratquant ;
@@ -1016,7 +1024,7 @@ namespace BVHCompress
             for (int i = 0; i < l + 1; i++)
                 vector_reduced[i] = vector[ss * i];
             for (int i = 0; i < (vector.Length - 1) % ss; i++)
-                vector_reduced[l + i] = vector[ss * l + i + 1];
+                vector_reduced[l + 1 + i] = vector[ss * l + i + 1];
             encodeVectorWavelet(vector_reduced, data, qw);
 
             // The vector is cleared and rebuilt from reconstructed samples only, so it ends up
@@ -1026,7 +1034,7 @@ namespace BVHCompress
             for (int i = 0; i < l + 1; i++)
                 vector[ss * i] = vector_reduced[i];
             for (int i = 0; i < (vector.Length - 1) % ss; i++)
-                vector[ss * l + i + 1] = vector_reduced[l + i];
+                vector[ss * l + i + 1] = vector_reduced[l + 1 + i];
             for (int i = 0; i < l ; i++)
             {
                 // Neighbour indices are clamped to the reduced array, so the first and last spans
@@ -1461,7 +1469,7 @@ namespace BVHCompress
             for (int i = 0; i < l + 1; i++)
                 vector[ss * i] = vector_reduced[i];
             for (int i = 0; i < (vector.Length - 1) % ss; i++)
-                vector[ss * l + i + 1] = vector_reduced[l + i];
+                vector[ss * l + i + 1] = vector_reduced[l + 1 + i];
             for (int i = 0; i < l; i++)
             {
                 int start = Math.Max(0, i - 1);
@@ -1524,6 +1532,10 @@ namespace BVHCompress
                     qp[i] = (br.ReadDouble());
             }
             double c = br.ReadDouble();
+            double[] coefs = new double[order];
+            if (predictor == 0)
+                for (int k = 0; k < order; k++)
+                    coefs[k] = br.ReadDouble();
             // Decode mean + count vectors
             _sampleLength = dim; // Update sample length
             _means = new double[dim];
@@ -1541,13 +1553,19 @@ namespace BVHCompress
                 pos2++;
             }
 
-            // prediction is only updated for predictor 0. For other predictors it stays 0, so
-            // values decode as symbol times step.
+            // prediction is only updated for predictors 0 and 1, as in the encoder. For other
+            // predictors it stays 0, so values decode as symbol times step.
             double prediction = 0.0;
             for (int j = order * 3; j < _basis[0].Length; j++)
             {
                 // Count linear prediction 
                 if (predictor == 0)
+                {
+                    prediction = 0;
+                    for (int c_order = 1; c_order <= order; c_order++)
+                        prediction += coefs[c_order - 1] * _means[j - c_order * 3];
+                }
+                else if (predictor == 1)
                 {
                     prediction = 0;
 
@@ -1580,6 +1598,12 @@ namespace BVHCompress
                 {
                     // Count linear prediction 
                     if (predictor == 0)
+                    {
+                        prediction = 0;
+                        for (int c_order = 1; c_order <= order; c_order++)
+                            prediction += coefs[c_order - 1] * _basis[i][j - c_order * 3];
+                    }
+                    else if (predictor == 1)
                     {
                         prediction = 0;
 

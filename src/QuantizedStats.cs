@@ -108,9 +108,9 @@ namespace BVHCompress
 
 
             // Starts from the zero-leaning side and stops at the first state whose p0 does not
-            // exceed the estimate, or at 12.
+            // exceed the estimate, or at the last state, 126.
             this.internalState = 0;
-            while (this.internalState<12 && zeroesCount < p0[this.internalState])
+            while (this.internalState<126 && zeroesCount < p0[this.internalState])
             {
                 this.internalState++;
             }

@@ -206,8 +206,9 @@ namespace BVHCompress
                     // a fixed value has no step to change
                     if (_vals[s].Length == 1) continue;
                     // with useTargetRate the step limit is bypassed in the downward direction, so
-                    // only the rate test below ends the search
-                    if ((upward && t[s] > 0) || (!upward && getStep(_vals[s], t[s]) < _vals[s][2] || useTargetRate))
+                    // only the rate test below ends the search; a range that counts down, such as
+                    // the stride, still stops at its end, since the compressor divides by it
+                    if ((upward && t[s] > 0) || (!upward && (_vals[s][1] < 0 ? getStep(_vals[s], t[s]) > _vals[s][2] : (getStep(_vals[s], t[s]) < _vals[s][2] || useTargetRate))))
                     {
                         stop = false;
                         t.CopyTo(tt, 0);

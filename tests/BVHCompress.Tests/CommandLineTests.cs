@@ -62,8 +62,9 @@ namespace BVHCompress.Tests
             string[][] plain = Rows(plainRun.Value.Output);
             Assert.Equal(0, code);
 
-            // The same first setting at the same rate, measured by another error.
-            Assert.Equal(plain[0].Take(7), rows[0].Take(7));
+            // The same first setting; SkTED now gives the weights too, so both rate and error differ.
+            Assert.Equal(plain[0].Take(6), rows[0].Take(6));
+            Assert.NotEqual(plain[0][6], rows[0][6]);
             Assert.NotEqual(double.Parse(plain[0][7], CultureInfo.InvariantCulture), double.Parse(rows[0][7], CultureInfo.InvariantCulture));
             Assert.True(File.Exists(Path.Combine(folder, "data.bin")));
         }
@@ -71,7 +72,8 @@ namespace BVHCompress.Tests
         [Fact]
         public void CurveModeWritesOneDecodableFilePerStepAndEnds()
         {
-            // Below 30 bytes per frame the search stops improving on the sample: it must end there.
+            // The search passes 30 bytes per frame on the sample, with a stride of 1 at the end: it
+            // must end there.
             string folder = TestFiles.NewFolder();
             int code;
             TestFiles.Run(folder, "\"" + TestFiles.Sample + "\" 30 -c", out code);

@@ -9,12 +9,12 @@ namespace BVHCompress.Tests
 {
     public class DecodingTests
     {
-        static BVHAnalzye Compress(string bvh, string folder)
+        static BVHAnalzye Compress(string bvh, string folder, double chunkBasisN = -3, int globalBasisN = 15)
         {
             List<double[]> data = new List<double[]>();
             Bone root = BVHAnalzye.LoadBVHSkeleton(bvh, data);
             BVHAnalzye a = new BVHAnalzye { Root = root, InputData = data, OutFile = Path.Combine(folder, "data.bin") };
-            a.Execute(-3, 12, 15, 15, 6, 4);
+            a.Execute(chunkBasisN, 12, globalBasisN, 15, 6, 4);
             return a;
         }
 
@@ -36,22 +36,39 @@ namespace BVHCompress.Tests
             string output = TestFiles.Console(() => new AnimationComparerSkTED().Compare(new[] { TestFiles.Sample, "output.bvh", "-me" }));
             Assert.Equal(a.Error, Printed(output, "Mean error = "), 1e-9);
             Assert.True(a.Error > 0);
+
+            // Without the error pass the same frames are written.
+            string decoded = File.ReadAllText("output.bvh");
+            new BVHAnalzye { Filename = "data.bin", ComputeError = false }.ExecuteDecompression();
+            Assert.Equal(decoded, File.ReadAllText("output.bvh"));
         }
 
-        [Fact]
-        public void FrameCountThatFillsWholeChunksCompressesAndDecodes()
+        [Theory]
+        [InlineData(240)]
+        [InlineData(241)]
+        public void FrameCountsAtChunkEdgesCompressAndDecode(int frames)
         {
-            // 240 frames are two chunks of 120 and no remainder.
+            // 240 frames are two chunks of 120 and no remainder; 241 leave a chunk of one frame,
+            // whose one coefficient stays under the threshold 0.5^-10.
             string folder = TestFiles.NewFolder();
             List<double[]> data = new List<double[]>();
             Bone root = BVHAnalzye.LoadBVHSkeleton(TestFiles.Sample, data);
             string bvh = Path.Combine(folder, "long.bvh");
-            BVHAnalzye.saveBVH(bvh, Enumerable.Range(0, 240).Select(i => data[i < 101 ? i : i < 201 ? 200 - i : i - 200]).ToList(), root);
+            BVHAnalzye.saveBVH(bvh, Enumerable.Range(0, frames).Select(i => data[i < 101 ? i : i < 201 ? 200 - i : i - 200]).ToList(), root);
 
-            BVHAnalzye a = Compress(bvh, folder);
-            Assert.Equal(240, TestFiles.Decode(folder, "data.bin").Count);
+            BVHAnalzye a = Compress(bvh, folder, -10);
+            Assert.Equal(frames, TestFiles.Decode(folder, "data.bin").Count);
             string output = TestFiles.Console(() => new AnimationComparerSkTED().Compare(new[] { bvh, "output.bvh", "-me" }));
             Assert.Equal(a.Error, Printed(output, "Mean error = "), 1e-9);
+        }
+
+        [Fact]
+        public void MoreGlobalCoefficientsThanChannelsTakeEveryChannel()
+        {
+            // The sample has 39 channels.
+            string folder = TestFiles.NewFolder();
+            Compress(TestFiles.Sample, folder, -3, 42);
+            Assert.Equal(101, TestFiles.Decode(folder, "data.bin").Count);
         }
 
         [Fact]
@@ -125,6 +142,12 @@ namespace BVHCompress.Tests
             Assert.Equal(0.0, lm.Restore(lm.Quantize(0.05)), 9);
             Assert.Equal(4.0, lm.Restore(lm.Quantize(3.95)), 9);
             Assert.Throws<NotSupportedException>(() => lm.Serialize(new MemoryStream()));
+
+            // Samples all below zero, or within one step, still train; zero falls in the last level.
+            lm.Train(new[] { -5.3, -4.9, -2.9, -2.5 }, 1.0);
+            Assert.Equal(-2.7, lm.Restore(lm.Quantize(0)), 9);
+            lm.Train(new[] { 0.3, 0.3 }, 1.0);
+            Assert.Equal(0.3, lm.Restore(lm.Quantize(0.25)), 9);
         }
     }
 }

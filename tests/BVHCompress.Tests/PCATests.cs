@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace BVHCompress.Tests
@@ -41,6 +42,54 @@ namespace BVHCompress.Tests
                 double[] back = pca.Decode(pca.GetCoefs(data[17], 6));
                 for (int j = 0; j < 6; j++) Assert.Equal(data[17][j], back[j], 9);
             }
+
+            // Without the mean, each coefficient is the plain projection onto its basis row.
+            PCA noMean = new PCA(PCA.PCAMethod.EVD, false) { Data = data };
+            noMean.ComputeBasis();
+            Assert.Equal(noMean.GetCoefs(data[17], 6)[2], noMean.GetCoef(data[17], 2), 9);
+        }
+
+        static double[][] Points(int dim)
+        {
+            Random r = new Random(3);
+            double[][] data = new double[100][];
+            for (int i = 0; i < data.Length; i++)
+            {
+                double a = Math.Sin(i * 0.2), b = Math.Cos(i * 0.31);
+                data[i] = new double[dim];
+                for (int j = 0; j < dim; j++) data[i][j] = j * j + a * (j + 1) + b * (j % 3) + 0.05 * r.NextDouble();
+            }
+            return data;
+        }
+
+        [Fact]
+        public void BasisCodersDecodeTheBasisThatTheEncoderKept()
+        {
+            // Lag-3 coder: linear (0) and polynomial (1) prediction, and the directly coded mean.
+            foreach (int predictor in new[] { 0, 1, 5 })
+            {
+                PCA pca = new PCA { Data = Points(12), UseLaplaceMean = predictor == 5 };
+                pca.ComputeBasis();
+                MemoryStream ms = new MemoryStream();
+                pca.EncodeBasisCobra(3, 2, 0.001, ms, new double[] { 3, 2, 1 }, 100, predictor, false);
+                ms.Position = 0;
+                PCA back = new PCA(ms, false, predictor);
+                for (int j = 0; j < 12; j++)
+                {
+                    Assert.Equal(pca.Means[j], back.Means[j], 9);
+                    for (int i = 0; i < 3; i++) Assert.Equal(pca.Basis[i][j], back.Basis[i][j], 9);
+                }
+            }
+
+            // Stride coder, 10 values with stride 4: samples 0, 4 and 8 plus the tail sample 9.
+            PCA strided = new PCA { Data = Points(10) };
+            strided.ComputeBasis();
+            double[] means = (double[])strided.Means.Clone();
+            MemoryStream sms = new MemoryStream();
+            strided.EncodeBasisCobra1D(2, 1e-5, sms, new double[] { 1, 1 }, 4);
+            sms.Position = 0;
+            PCA decoded = new PCA(sms, 1);
+            foreach (int j in new[] { 0, 4, 8, 9 }) Assert.Equal(means[j], decoded.Means[j], 3);
         }
     }
 }

@@ -33,5 +33,21 @@ namespace BVHCompress.Tests
                 Assert.Equal(expected[i][2], p[i].Z, 9);
             }
         }
+
+        [Fact]
+        public void NoiseWeightsFollowEachBonesRotationOrder()
+        {
+            // The End Site lies on the child's x axis, so noise in the child's Xrotation (its
+            // second ZXY channel) moves no joint, while its Zrotation and Yrotation do.
+            Bone root = new Bone { channels = new[] { 0, 1, 2, 3, 4, 5 }, axisOrdering = AxisOrdering.ZXY };
+            Bone child = new Bone { oY = 10, channels = new[] { 6, 7, 8 }, axisOrdering = AxisOrdering.ZXY, parent = root };
+            root.children.Add(child);
+            child.children.Add(new Bone { oX = 5, parent = child });
+            BVHWeights weights = new BVHWeights(false) { Root = root, InputData = new List<double[]> { new double[9], new double[9] } };
+            weights.Execute();
+
+            Assert.Equal(0, weights.Result[7], 9);
+            Assert.True(weights.Result[6] > 1e-3 && weights.Result[8] > 1e-3, string.Join(" ", weights.Result));
+        }
     }
 }
