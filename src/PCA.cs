@@ -1553,8 +1553,8 @@ namespace BVHCompress
                 pos2++;
             }
 
-            // prediction is only updated for predictors 0 and 1, as in the encoder. For other
-            // predictors it stays 0, so values decode as symbol times step.
+            // prediction is only updated for predictors 0 and 1, and 2 in the basis, as in the
+            // encoder. For other predictors it stays 0, so values decode as symbol times step.
             double prediction = 0.0;
             for (int j = order * 3; j < _basis[0].Length; j++)
             {
@@ -1615,6 +1615,21 @@ namespace BVHCompress
                             prediction = _basis[i][j - 3] * 4 - _basis[i][j - 6] * 6 + _basis[i][j - 9] * 4 - _basis[i][j - 12];
                         else if (order == 1)
                             prediction = _basis[i][j - 3];
+                    }
+                    else if (predictor == 2)
+                    {
+                        // The same parabola fit as the encoder, over the decoded values
+                        MathNet.Numerics.LinearAlgebra.Matrix X = new MathNet.Numerics.LinearAlgebra.Matrix(order, 3);
+                        MathNet.Numerics.LinearAlgebra.Matrix Y = new MathNet.Numerics.LinearAlgebra.Matrix(order, 1);
+                        for (int k = 0; k < order; k++)
+                        {
+                            X[k, 0] = (float)k * (float)k;
+                            X[k, 1] = (float)k;
+                            X[k, 2] = (float)1.0;
+                            Y[k, 0] = _basis[i][j - (order - k) * 3];
+                        }
+                        MathNet.Numerics.LinearAlgebra.Matrix fit = X.Solve(Y);
+                        prediction = order * order * fit[0, 0] + order * fit[1, 0] + fit[2, 0];
                     }
 
                     int v = totalVector[pos2];

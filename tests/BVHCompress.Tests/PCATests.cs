@@ -65,16 +65,17 @@ namespace BVHCompress.Tests
         [Fact]
         public void BasisCodersDecodeTheBasisThatTheEncoderKept()
         {
-            // Lag-3 coder: linear (0) and polynomial (1) prediction, and the directly coded mean.
-            foreach (int predictor in new[] { 0, 1, 5 })
+            // Lag-3 coder: linear (0), polynomial (1) and parabola (2) prediction, and the
+            // directly coded mean.
+            foreach (int predictor in new[] { 0, 1, 2, 5 })
             {
-                PCA pca = new PCA { Data = Points(12), UseLaplaceMean = predictor == 5 };
+                PCA pca = new PCA { Data = Points(18), UseLaplaceMean = predictor == 5 };
                 pca.ComputeBasis();
                 MemoryStream ms = new MemoryStream();
-                pca.EncodeBasisCobra(3, 2, 0.001, ms, new double[] { 3, 2, 1 }, 100, predictor, false);
+                pca.EncodeBasisCobra(3, 3, 0.001, ms, new double[] { 3, 2, 1 }, 100, predictor, false);
                 ms.Position = 0;
                 PCA back = new PCA(ms, false, predictor);
-                for (int j = 0; j < 12; j++)
+                for (int j = 0; j < 18; j++)
                 {
                     Assert.Equal(pca.Means[j], back.Means[j], 9);
                     for (int i = 0; i < 3; i++) Assert.Equal(pca.Basis[i][j], back.Basis[i][j], 9);
