@@ -23,7 +23,7 @@ namespace BVHCompress
         /// <summary>
         /// Degrees to radians, pi/180, because the animation channels hold angles in degrees.
         /// </summary>
-        private static double conv = 0.017453292519943295;
+        private static double conv = Math.PI / 180;
 
         private int stride = 1;
         private bool useWeights = false;
@@ -1150,7 +1150,7 @@ namespace BVHCompress
 
                 if (this.computeError == false) continue;
 
-                Point3D[] or = getPoints(root, (double[])motion[i]);
+                Point3D[] or = getPoints(root, motion[i]);
                 Point3D[] ga = getPoints(root, out1);
 
                 for (int j = 0; j < or.Length; j++)

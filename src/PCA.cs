@@ -855,16 +855,16 @@ namespace BVHCompress
 				// prediction coefficients. DecodeBasisCobra reads it back in the same order.
 				if (count > 5 && approximateQuantizations != false)
 				{
-					bw.Write((double)d);
-					bw.Write((double)c);
-					bw.Write((double)e);
+					bw.Write(d);
+					bw.Write(c);
+					bw.Write(e);
 				}
 				else
 				{
 					for (int i = 0; i < qp.Length; i++)
-						bw.Write((double)qp[i]);
+						bw.Write(qp[i]);
 				}
-                bw.Write((double)ratquant);
+                bw.Write(ratquant);
 				if (predictor == 0)
 					for (int k = 0; k < order; k++)
 						bw.Write(mtxBasis[k, 0]);
@@ -960,9 +960,9 @@ namespace BVHCompress
 						MathNet.Numerics.LinearAlgebra.Matrix Y = new MathNet.Numerics.LinearAlgebra.Matrix(order, 1);
 						for (int k = 0; k < order; k++)
 						{
-							X[k, 0] = (float)k * (float)k;
-							X[k, 1] = (float)k;
-							X[k, 2] = (float)1.0;
+							X[k, 0] = k * k;
+							X[k, 1] = k;
+							X[k, 2] = 1.0;
 							Y[k, 0] = _basis[i][j - (order - k) * 3];
 						}
 						MathNet.Numerics.LinearAlgebra.Matrix coefs = X.Solve(Y);
@@ -1215,16 +1215,16 @@ namespace BVHCompress
                 bw.Write((UInt16)_basis[0].Length); // Number of values per basis vector
                 if (count > 5 && approximateQuantizations != false)
                 {
-                    bw.Write((double)parB);
-                    bw.Write((double)parA);
-                    bw.Write((double)parC);
+                    bw.Write(parB);
+                    bw.Write(parA);
+                    bw.Write(parC);
                 }
                 else
                 {
                     for (int i = 0; i < qp.Length; i++)
-                        bw.Write((double)qp[i]);
+                        bw.Write(qp[i]);
                 }
-                bw.Write((double)ratquant);
+                bw.Write(ratquant);
             }
 
             List<int> totalVector = new List<int>();
@@ -1313,9 +1313,9 @@ namespace BVHCompress
                             MathNet.Numerics.LinearAlgebra.Matrix Y = new MathNet.Numerics.LinearAlgebra.Matrix(order, 1);
                             for (int k = 0; k < order; k++)
                             {
-                                X[k, 0] = (float)k * (float)k;
-                                X[k, 1] = (float)k;
-                                X[k, 2] = (float)1.0;
+                                X[k, 0] = k * k;
+                                X[k, 1] = k;
+                                X[k, 2] = 1.0;
                                 Y[k, 0] = _basis[i][j - (order - k) * 3];
                             }
                             MathNet.Numerics.LinearAlgebra.Matrix coefs = X.Solve(Y);
@@ -1380,7 +1380,7 @@ namespace BVHCompress
             float multiplier = 10000;
             for (int j = 0; j < count; j++)
                 if (qp[j] > multiplier * qp[0])
-                    qp[j] = (float)(multiplier * qp[0]);
+                    qp[j] = multiplier * qp[0];
 
             // Stored as a float, so the encoder quantizes with the same rounded step the decoder
             // reads back.
@@ -1623,9 +1623,9 @@ namespace BVHCompress
                         MathNet.Numerics.LinearAlgebra.Matrix Y = new MathNet.Numerics.LinearAlgebra.Matrix(order, 1);
                         for (int k = 0; k < order; k++)
                         {
-                            X[k, 0] = (float)k * (float)k;
-                            X[k, 1] = (float)k;
-                            X[k, 2] = (float)1.0;
+                            X[k, 0] = k * k;
+                            X[k, 1] = k;
+                            X[k, 2] = 1.0;
                             Y[k, 0] = _basis[i][j - (order - k) * 3];
                         }
                         MathNet.Numerics.LinearAlgebra.Matrix fit = X.Solve(Y);
