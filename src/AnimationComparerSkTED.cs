@@ -94,8 +94,7 @@ namespace BVHCompress
             Point3D[] p0 = this.original[0];
             this.pointCount = p0.Length;
 
-            double maxDiag = 0;
-            maxDiag = this.bbdiag(p0);
+            double maxDiag = this.bbdiag(p0);
             // The scale comes from frame 0 only, so every distance is a fraction of that frame's
             // box diagonal.
             this.invMaxDiag = 1.0 / maxDiag;

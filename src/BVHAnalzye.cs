@@ -73,8 +73,7 @@ namespace BVHCompress
             }
             for (int i = 0; i < this.weights.Length; i++)
             {
-                double n = this.weights[i] / max;
-                this.weights[i] = n;
+                this.weights[i] /= max;
             }
         }
 
@@ -483,17 +482,13 @@ namespace BVHCompress
             // Layout after the auxiliary data and header: the chunk bases, then the
             // arithmetic-coded coefficients, then the global basis. The decoder reads in this same
             // order.
-            long p = fs.Position;
-
-            long p0 = p;
+            long p0 = fs.Position;
             ArithCoder.encode(intData.ToArray(), fs);
 
-            p = fs.Position;
             mpca.EncodeBasisCobra(fs, this.globalBasisN, 1.0 / Math.Pow(2, this.globalBasisQ));
 
             // The byte count includes the auxiliary data and header, so Bpf is in bytes per frame.
-            double sizewithouttop = fs.Position;
-            bpf = (double)sizewithouttop / framecount;
+            bpf = (double)fs.Position / framecount;
 
             fs.Position = p0;
             int[] intDataIn = ArithCoder.decode(fs);
@@ -563,7 +558,6 @@ namespace BVHCompress
             using FileStream fs = new FileStream(filename, FileMode.Open);
             Bone newroot = decodeAuxData(fs);
             getSkeleton(newroot);
-            int joints = newroot.getJointCount();
 
             // coefQ has already been set from the file by decodeAuxData, so the quantizer step
             // matches the encoder.

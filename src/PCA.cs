@@ -306,7 +306,6 @@ namespace BVHCompress
             MathNet.Numerics.LinearAlgebra.EigenvalueDecomposition eigen = new MathNet.Numerics.LinearAlgebra.EigenvalueDecomposition(new MathNet.Numerics.LinearAlgebra.Matrix(_covariance));
             MathNet.Numerics.LinearAlgebra.Matrix mvectors = eigen.EigenVectors;
             MathNet.Numerics.LinearAlgebra.Vector mvalues = eigen.RealEigenvalues;
-            _eigenValues = (double[])eigen.RealEigenvalues;
             eigen = null;
 
             _eigenValues = new double[_sampleLength];
@@ -836,9 +835,6 @@ namespace BVHCompress
 					}
 				}
 				mtxBasis = A.Solve(B);
-				MathNet.Numerics.LinearAlgebra.Matrix nrmcrp = A*mtxBasis-B;
-
-				var t = nrmcrp.Norm2();
 			}
 			BinaryWriter bw = null;
 			if (target != null)
@@ -1126,7 +1122,6 @@ namespace BVHCompress
         /// </summary>
         public double EncodeBasisCobra1D(int count, int order, double delta, Stream target, double[] sums, int pointCount, int predictor, double coefDelta, bool approximateQuantizations)
         {
-            double invSqrtDim = Math.Sqrt(1.0 / _basis[0].Length);
             double sumsum = 0; 
             for (int i = 0; i < sums.Length; i++)
                 sumsum += sums[i];
@@ -1201,9 +1196,6 @@ namespace BVHCompress
                     }
                 }
                 mtxBasis = A.Solve(B);
-                MathNet.Numerics.LinearAlgebra.Matrix nrmcrp = A * mtxBasis - B;
-
-                var t = nrmcrp.Norm2();
             }
             BinaryWriter bw = null;
             if (target != null)
@@ -1652,7 +1644,6 @@ namespace BVHCompress
 		{
             if (sums == null)
                 sums = GetSums(count);
-			double invSqrtDim = Math.Sqrt(1.0/_basis[0].Length);
 			double sumsum = 0;
 			for (int i = 0; i < sums.Length;i++)
 				sumsum += sums[i];

@@ -28,9 +28,6 @@ namespace BVHCompress
             p0[63] = 512;
             p1[63] = 512;
 
-            p1[63] = 512;
-            p0[63] = 512;
-
 
             trans0[63] = 62;
             trans1[63] = 64;

@@ -37,21 +37,6 @@ namespace MathNet.Numerics.LinearAlgebra
         {
             return new Matrix(inner.Solve(b.inner));
         }
-
-        public static Matrix operator *(Matrix a, Matrix b)
-        {
-            return new Matrix(a.inner * b.inner);
-        }
-
-        public static Matrix operator -(Matrix a, Matrix b)
-        {
-            return new Matrix(a.inner - b.inner);
-        }
-
-        public double Norm2()
-        {
-            return inner.L2Norm();
-        }
     }
 
     public class Vector
@@ -66,11 +51,6 @@ namespace MathNet.Numerics.LinearAlgebra
         public double this[int i]
         {
             get { return inner[i]; }
-        }
-
-        public static explicit operator double[](Vector v)
-        {
-            return v.inner.ToArray();
         }
     }
 
