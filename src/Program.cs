@@ -25,32 +25,32 @@ namespace BVHCompress
             List<double[]> inputData = new List<double[]>();
             Bone root = BVHAnalzye.LoadBVHSkeleton(args[0], inputData);
             bool doWeights = true;
-            double[] rel=null;
+            double[] channelWeights=null;
             if (doWeights)
             {
                  BVHWeights weights = new BVHWeights(useSkTED);
                 weights.Root = root; weights.InputData = inputData;
                 weights.Execute();
-                rel = weights.Result;
+                channelWeights = weights.Result;
             }
-            BVHAnalzye anal = new BVHAnalzye();
-            anal.Root = root;
-            anal.InputData = inputData;
-            anal.Weights = rel;
-            anal.UseSkTED = useSkTED;
-            StepCrossGenerator test = new StepCrossGenerator();
+            BVHAnalzye compressor = new BVHAnalzye();
+            compressor.Root = root;
+            compressor.InputData = inputData;
+            compressor.Weights = channelWeights;
+            compressor.UseSkTED = useSkTED;
+            StepCrossGenerator search = new StepCrossGenerator();
             // fixed search ranges; output 6 counts down from 7, because its step is -1
-            test.Output1Range = "-3:0.5:100"; test.Output2Range = "11:1:40"; test.Output3Range = "15:3:400"; test.Output4Range = "15:1:50"; test.Output5Range = "2:1:400"; test.Output6Range = "7:-1:1";
-            test.StepCrossGenerator_SetupDialogClosed();
+            search.Output1Range = "-3:0.5:100"; search.Output2Range = "11:1:40"; search.Output3Range = "15:3:400"; search.Output4Range = "15:1:50"; search.Output5Range = "2:1:400"; search.Output6Range = "7:-1:1";
+            search.StepCrossGenerator_SetupDialogClosed();
             System.Globalization.NumberFormatInfo info = new System.Globalization.NumberFormatInfo();
             info.NumberDecimalSeparator = ".";
             // the search runs downward from the coarsest setting until the rate passes the target
             // in bytes per frame
-            test.UseTargetRate = true; test.TargetRate = Double.Parse(args[1], info); test.Upwards = false;
-            test.CurveMode = curveMode;
-            double[] pars =  test.Execute(anal);
+            search.UseTargetRate = true; search.TargetRate = Double.Parse(args[1], info); search.Upwards = false;
+            search.CurveMode = curveMode;
+            double[] pars =  search.Execute(compressor);
             // a final run with the chosen setting writes the output file
-            anal.Execute(pars[0], pars[1], (int)pars[2], pars[3], pars[4], (int)pars[5]);
+            compressor.Execute(pars[0], pars[1], (int)pars[2], pars[3], pars[4], (int)pars[5]);
         }
         static void writeHelp()
         {
