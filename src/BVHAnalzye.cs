@@ -601,11 +601,11 @@ namespace BVHCompress
 
 
             this.inputData = new List<double[]>();
-            // Slots are preset so md2 can fill frames by index from several threads.
+            // Slots are preset so decodeFrames can fill frames by index from several threads.
             for (int i = 0; i < framecount; i++) { 
                 inputData.Add(null); }
 
-            ThreadedExecution<object, double>.ExecBody md = new ThreadedExecution<object, double>.ExecBody(this.md2);
+            ThreadedExecution<object, double>.ExecBody md = new ThreadedExecution<object, double>.ExecBody(this.decodeFrames);
             object[] input = new object[] { mypca, transformed, newroot, inputData };
             ThreadedExecution<object, double> ex = new ThreadedExecution<object, double>(numbers, md, -1, input);
             ex.Execute();
@@ -782,36 +782,36 @@ namespace BVHCompress
             return root;
         }
 
-        private Bone decodeBoneData(BinaryReader sw)
+        private Bone decodeBoneData(BinaryReader br)
         {
             Bone b = new Bone();
-            b.name = sw.ReadString();
-            b.oX = sw.ReadDouble();
-            b.oY = sw.ReadDouble();
-            b.oZ = sw.ReadDouble();
+            b.name = br.ReadString();
+            b.oX = br.ReadDouble();
+            b.oY = br.ReadDouble();
+            b.oZ = br.ReadDouble();
 
-            int chl = sw.ReadByte();
+            int chl = br.ReadByte();
             if (chl > 0)
             {
                 b.channels = new int[chl];
                 for (int i = 0; i < chl; i++)
                 {
-                    b.channels[i] = sw.ReadByte();
+                    b.channels[i] = br.ReadByte();
                 }
             }
             // Bones without channels or children keep null fields. Callers that walk children must
             // handle null on decoded leaves.
-            int cnl = sw.ReadByte();
+            int cnl = br.ReadByte();
             if (cnl > 0)
             {
                 b.children = new List<Bone>();
                 for (int i = 0; i < cnl; i++)
                 {
-                    b.children.Add(decodeBoneData(sw));
+                    b.children.Add(decodeBoneData(br));
                 }
-                foreach (Bone childs in b.children)
+                foreach (Bone child in b.children)
                 {
-                    childs.parent = b;
+                    child.parent = b;
                 }
             }
             return b;
@@ -1144,21 +1144,21 @@ namespace BVHCompress
 
                 if (this.computeError == false) continue;
 
-                Point3D[] or = getPoints(root, motion[i]);
-                Point3D[] ga = getPoints(root, out1);
+                Point3D[] original = getPoints(root, motion[i]);
+                Point3D[] distorted = getPoints(root, out1);
 
-                for (int j = 0; j < or.Length; j++)
+                for (int j = 0; j < original.Length; j++)
                 {
-                    error += (or[j] - ga[j]).Abs();
+                    error += (original[j] - distorted[j]).Abs();
                 }
-                animDistorted[i] = ga;
-                anim[i] = or;
+                animDistorted[i] = distorted;
+                anim[i] = original;
             }
             return error;
         }
 
 
-        private double md2(object start, object[] args)
+        private double decodeFrames(object start, object[] args)
         {
             PCA mpca = (PCA)args[0];
             double[][] transformed = (double[][])args[1];
@@ -1189,9 +1189,9 @@ namespace BVHCompress
                 motion[i] = out1;
                 if (this.computeError == false) continue;
 
-                Point3D[] ga = getPoints(root, out1);
+                Point3D[] distorted = getPoints(root, out1);
 
-                animDistorted[i] = ga;
+                animDistorted[i] = distorted;
             }
             return 0;
         }
