@@ -20,7 +20,7 @@ namespace BVHCompress
         /// the fixed seed makes the noise, and so the weights, the same on every run
         /// </summary>
         Random r = new Random(0);
-        int noiseIndex;
+        int channelCount;
 
         double[] result;
         Bone root;
@@ -102,7 +102,7 @@ namespace BVHCompress
         }
 
         public double NoiseMax { get { return noiseMax; } set { noiseMax = value; } }
-        public int NoiseIndex { get { return noiseIndex; } set { noiseIndex = value; } }
+        public int ChannelCount { get { return channelCount; } set { channelCount = value; } }
         public int Subsample { get { return subsample; } set { subsample = value; } }
         /// <summary>
         /// this method computes channel-specific weights from the effect of noise added to each channel
@@ -114,11 +114,11 @@ namespace BVHCompress
             pointCount = pts.Length;
             // there is one weight per channel of a frame; every frame must have the length of
             // frame 0
-            noiseIndex = inputData[0].Length;
+            channelCount = inputData[0].Length;
             AnimationComparerSkTED skted = null;
             if (useExternalMetric) skted = new AnimationComparerSkTED();
-            double[] agg = new double[noiseIndex];
-            for (int channelId = 0; channelId < noiseIndex; channelId++)
+            double[] agg = new double[channelCount];
+            for (int channelId = 0; channelId < channelCount; channelId++)
             {
                 // a fresh copy per channel, so noise goes into just one channel at a time
                 double[][] source = new double[inputData.Count][];
@@ -143,9 +143,9 @@ namespace BVHCompress
                 {
                     ThreadedExecution<object, double> exec = new ThreadedExecution<object, double>(objs, md);
                     exec.Params = new object[] { source, root, inputData };
-                    double[] xx = exec.Execute();
+                    double[] blockSums = exec.Execute();
                     double res = 0;
-                    for (int i = 0; i < xx.Length; i++) res += xx[i];
+                    for (int i = 0; i < blockSums.Length; i++) res += blockSums[i];
                     // the summed point distance becomes a mean per frame and joint
                     res /= source.Length * pointCount;
                     agg[channelId] = res;
@@ -168,7 +168,7 @@ namespace BVHCompress
         /// <returns></returns>
         private double[] getMD(List<int> indices, object[] pars)
         {
-            double[] result = new double[noiseIndex];
+            double[] result = new double[channelCount];
             Bone root = (Bone)pars[0];
             foreach (int index in indices)
             {
@@ -191,7 +191,7 @@ namespace BVHCompress
         private double md(object start, object[] args)
         {
             double[][] source = (double[][])args[0];
-            List<double[]> comp = (List<double[]>)args[2];
+            List<double[]> original = (List<double[]>)args[2];
             Bone root = (Bone)args[1];
             double result = 0;
             int st = (int)start;
@@ -202,12 +202,12 @@ namespace BVHCompress
                 int index = st * 100 + i;
                 if (index < source.Length)
                 {
-                    double[] mod2 = source[index];
-                    Point3D[] mod = BVHAnalzye.getPoints(root, comp[index]);
-                    Point3D[] mod1 = BVHAnalzye.getPoints(root, mod2);
-                    for (int j = 0; j < mod.Length; j++)
+                    double[] noisyFrame = source[index];
+                    Point3D[] originalPoints = BVHAnalzye.getPoints(root, original[index]);
+                    Point3D[] noisyPoints = BVHAnalzye.getPoints(root, noisyFrame);
+                    for (int j = 0; j < originalPoints.Length; j++)
                     {
-                        result += (mod1[j] - mod[j]).Abs();
+                        result += (noisyPoints[j] - originalPoints[j]).Abs();
                     }
                 }
             }
