@@ -812,7 +812,7 @@ namespace BVHCompress
 			Dictionary<int, int> outstat = new Dictionary<int, int>();
 			int startpos = 0;
 
-			MathNet.Numerics.LinearAlgebra.Matrix mtxBasis = null;
+			MathNet.Numerics.LinearAlgebra.Matrix predictionCoefs = null;
 
 			// Least-squares fit of order coefficients shared by all count vectors. Each value is
 			// predicted from the values 3, 6, ... positions back, which is the same channel in
@@ -834,7 +834,7 @@ namespace BVHCompress
 							A[pos, k] = _basis[i][j + order * 3 - (k + 1) * 3];
 					}
 				}
-				mtxBasis = A.Solve(B);
+				predictionCoefs = A.Solve(B);
 			}
 			BinaryWriter bw = null;
 			if (target != null)
@@ -863,7 +863,7 @@ namespace BVHCompress
                 bw.Write(ratquant);
 				if (predictor == 0)
 					for (int k = 0; k < order; k++)
-						bw.Write(mtxBasis[k, 0]);
+						bw.Write(predictionCoefs[k, 0]);
 			}
 
 			List<int> totalVector = new List<int>();
@@ -885,7 +885,7 @@ namespace BVHCompress
 					if (predictor == 0)
 					{
 						for (int c_order = 1; c_order <= order; c_order++)
-							prediction += mtxBasis[c_order - 1, 0] * _means[j - c_order * 3]; // depend on coefficients of all previous vectors
+							prediction += predictionCoefs[c_order - 1, 0] * _means[j - c_order * 3]; // depend on coefficients of all previous vectors
 					}
 					else if (predictor == 1)
 					{
@@ -936,7 +936,7 @@ namespace BVHCompress
 					if (predictor == 0)
 					{
 						for (int c_order = 1; c_order <= order; c_order++)
-							prediction += mtxBasis[c_order - 1, 0] * _basis[i][j - c_order * 3]; // depend on coefficients of previous vector
+							prediction += predictionCoefs[c_order - 1, 0] * _basis[i][j - c_order * 3]; // depend on coefficients of previous vector
 					}
 					else if (predictor == 1)
 					{
@@ -1176,7 +1176,7 @@ namespace BVHCompress
             Dictionary<int, int> outstat = new Dictionary<int, int>();
             int startpos = 0;
 
-            MathNet.Numerics.LinearAlgebra.Matrix mtxBasis = null;
+            MathNet.Numerics.LinearAlgebra.Matrix predictionCoefs = null;
 
             if (predictor == 0)
             {
@@ -1195,7 +1195,7 @@ namespace BVHCompress
                             A[pos, k] = _basis[i][j + order * 3 - (k + 1) * 3];
                     }
                 }
-                mtxBasis = A.Solve(B);
+                predictionCoefs = A.Solve(B);
             }
             BinaryWriter bw = null;
             if (target != null)
@@ -1247,7 +1247,7 @@ namespace BVHCompress
                     if (predictor == 0)
                     {
                         for (int c_order = 1; c_order <= order; c_order++)
-                            prediction += mtxBasis[c_order - 1, 0] * _means[j - c_order]; // depend on coefficients of all previous vectors
+                            prediction += predictionCoefs[c_order - 1, 0] * _means[j - c_order]; // depend on coefficients of all previous vectors
 
                     }
                     else if (predictor == 1)
@@ -1285,7 +1285,7 @@ namespace BVHCompress
                         if (predictor == 0)
                         {
                             for (int c_order = 1; c_order <= order; c_order++)
-                                prediction += mtxBasis[c_order - 1, 0] * _basis[i][j - c_order]; // depend on coefficients of previous vector
+                                prediction += predictionCoefs[c_order - 1, 0] * _basis[i][j - c_order]; // depend on coefficients of previous vector
                         }
                         else if (predictor == 1)
                         {
