@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace BVHCompress
 {
@@ -442,22 +441,22 @@ namespace BVHCompress
             Bone root2 = (Bone)args[2];
             List<double[]> data2 = (List<double[]>)args[3];
 
-            int frameIndex = (int)start;
+            int chunk = (int)start;
             int n = 90;
 
             for (int i = 0; i < n; i++)
             {
-                int frameClosure = frameIndex * 90 + i;
+                int frame = chunk * n + i;
                 // Skips the frames past the end in the last chunk. Each chunk fills its own slots,
                 // so parallel writes never overlap.
-                if (frameClosure >= data1.Count)
+                if (frame >= data1.Count)
                     continue;
 
-                Point3D[] p1 = BVHAnalzye.getPoints(root1, data1[frameClosure]);
-                Point3D[] p2 = BVHAnalzye.getPoints(root2, data2[frameClosure]);
+                Point3D[] p1 = BVHAnalzye.getPoints(root1, data1[frame]);
+                Point3D[] p2 = BVHAnalzye.getPoints(root2, data2[frame]);
 
-                this.original[frameClosure] = p1;
-                this.distorted[frameClosure] = p2;
+                this.original[frame] = p1;
+                this.distorted[frame] = p2;
 
 
             }
