@@ -190,7 +190,7 @@ namespace BVHCompress
             // the search starts with every index at 0, which is the min of each range
             for (int s = 0; s < S; s++) t[s] = 0;
             GetConfig(t, out R0, out D0);
-            int CNT = 0;
+            int stepCount = 0;
             while (!stop)
             {
                 stop = true;
@@ -253,7 +253,7 @@ namespace BVHCompress
                 // numbered file, e.g. pass 7 goes to step007.bin, then sets the name back
                 if (curveMode && !stop)
                 {
-                    compressor.OutFile = "step" + CNT.ToString("000") + ".bin";
+                    compressor.OutFile = "step" + stepCount.ToString("000") + ".bin";
                     GetConfig(rr, out r2, out d2);
                     compressor.OutFile = "data.bin";
                 }
@@ -278,7 +278,7 @@ namespace BVHCompress
                     rr.CopyTo(t, 0);
                     R0 = r2;
                     D0 = d2;
-                    CNT++;
+                    stepCount++;
                 }
             }
             _Rs = _Ds = null;
@@ -304,8 +304,8 @@ namespace BVHCompress
         /// <param name="D"></param>
         private void GetConfig(int[] testConfig, out double R, out double D)
         {
-            double[] values = new double[6];
-            for (int i = 0; i < 6; i++)
+            double[] values = new double[_vals.Length];
+            for (int i = 0; i < _vals.Length; i++)
             {
                 values[i] = getStep(_vals[i], testConfig[i]);
             }
