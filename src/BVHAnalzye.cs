@@ -605,9 +605,9 @@ namespace BVHCompress
             for (int i = 0; i < framecount; i++) { 
                 inputData.Add(null); }
 
-            ThreadedExecution<object, double>.ExecBody md = new ThreadedExecution<object, double>.ExecBody(this.decodeFrames);
+            ThreadedExecution<object, double>.ExecBody decode = new ThreadedExecution<object, double>.ExecBody(this.decodeFrames);
             object[] input = new object[] { mypca, transformed, newroot, inputData };
-            ThreadedExecution<object, double> ex = new ThreadedExecution<object, double>(numbers, md, -1, input);
+            ThreadedExecution<object, double> ex = new ThreadedExecution<object, double>(numbers, decode, -1, input);
             ex.Execute();
 
             BVHAnalzye.saveBVH("output.bvh", inputData, newroot);
