@@ -37,7 +37,7 @@ namespace BVHCompress
         {
             double v = q * delta;
             // Inverse of the 2/3 power: index 4 with delta 1 restores 4^1.5 = 8.
-            v = Math.Pow(Math.Abs(v), 3.0f / 2);
+            v = Math.Pow(Math.Abs(v), 3.0 / 2);
             if (q < 0)
             {
                 v = -v;
